@@ -12,6 +12,8 @@ namespace OmniPipeInterface
     public abstract class OmniBase
     {
         public const int BUFSIZE = 81920; // PRJ1 read buffer size
+        // Message mode where the platform has it; Unix domain sockets (Mono) carry bytes only.
+        public static readonly PipeTransmissionMode PIPEMODE = Environment.OSVersion.Platform == PlatformID.Unix ? PipeTransmissionMode.Byte : PipeTransmissionMode.Message;
 
         // Interface with OmniPass COM object
         public abstract string LogonAsyncUser(string UserName, uint Operation);
@@ -53,7 +55,7 @@ namespace OmniPipeInterface
                 m_PipeSeverName = serverName;
                 m_pipe = new NamedPipeClientStream(".", serverName, PipeDirection.InOut,PipeOptions.WriteThrough | PipeOptions.Asynchronous);
                 m_pipe.Connect();
-                m_pipe.ReadMode = PipeTransmissionMode.Message;
+                m_pipe.ReadMode = PIPEMODE;
 
                 if (m_RequestCompleteEvent == null)
                 {
@@ -185,6 +187,7 @@ namespace OmniPipeInterface
             {
                 Console.Write("OmniClient-WriteDone {0}", ex.Message);
                 EndAsyncOperation();
+                m_RequestCompleteEvent.Set();
 
                 
             }
@@ -375,7 +378,7 @@ namespace OmniPipeInterface
             }
             try
             {
-                m_pipe = new NamedPipeServerStream(servername,PipeDirection.InOut, 1, PipeTransmissionMode.Message, PipeOptions.WriteThrough | PipeOptions.Asynchronous);
+                m_pipe = new NamedPipeServerStream(servername,PipeDirection.InOut, 1, PIPEMODE, PipeOptions.WriteThrough | PipeOptions.Asynchronous);
                 ar = m_pipe.BeginWaitForConnection(ClientConnected, null);
                 status = PipeStatus.WAITCONNECTION;
             }
@@ -535,7 +538,8 @@ namespace OmniPipeInterface
             {
                 m_pipe.EndWrite(result);
                 ar = null;
-                m_pipe.WaitForPipeDrain();//Added due to add pipe naming version
+                if (PIPEMODE == PipeTransmissionMode.Message)
+                    m_pipe.WaitForPipeDrain();//Added due to add pipe naming version
                 byte[] data = new byte[OmniServer.BUFSIZE];
                 ar = m_pipe.BeginRead(data, 0, data.Length, GotRequest, data);
                 status = PipeStatus.WAITREAD;

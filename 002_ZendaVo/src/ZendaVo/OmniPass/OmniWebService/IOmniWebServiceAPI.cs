@@ -38,6 +38,7 @@ namespace ZendaVo.OmniPass.OmniWebService
         /// <param name="TokenID">Token for Authentication</param>
         /// <returns>Available Plugins</returns>
         [WebGet(UriTemplate = "GetAvailablePlugins?tokenid={TokenID}", ResponseFormat = WebMessageFormat.Json)]
+        [OperationContract]
         List<PluginInfo> GetAvailablePlugins(string TokenID);
 
         /// <summary>

@@ -150,6 +150,9 @@ namespace ZendaVo.OmniPass.OmniWebService
                 Uri pipeAddress = new Uri("net.pipe://" + "localhost" +  "/OmniWebServiceAPI");   
 
                 _omniWebServiceAPIHost = new System.ServiceModel.Web.WebServiceHost(typeof(OmniWebServiceAPI), new Uri[] { base_address });
+                _omniWebServiceAPIHost.AddServiceEndpoint(typeof(IOmniWebServiceAPI), new System.ServiceModel.WebHttpBinding(System.ServiceModel.WebHttpSecurityMode.Transport), base_address);
+                // Mono's WebServiceHost puts its web behavior on every endpoint, and refuses a net.pipe one.
+                if (Type.GetType("Mono.Runtime") == null)
                 _omniWebServiceAPIHost.AddServiceEndpoint(typeof(IOmniWebServiceAPI), new System.ServiceModel.NetNamedPipeBinding(System.ServiceModel.NetNamedPipeSecurityMode.None), pipeAddress);
                 _omniWebServiceAPIHost.Open();
 
@@ -235,6 +238,14 @@ namespace ZendaVo.OmniPass.OmniWebService
             if (store.Certificates.Contains(certificate) == false)
             {
                 store.Add(certificate);
+                // Mono's store drops the private key that PersistKeySet keeps on Windows: keep it in the
+                // machine key container named by the thumbprint, where the SSL binding (netsh) reads it.
+                if (certificate.HasPrivateKey && Type.GetType("Mono.Runtime") != null)
+                {
+                    RSACryptoServiceProvider key = new RSACryptoServiceProvider(new CspParameters { KeyContainerName = certificate.Thumbprint, Flags = CspProviderFlags.UseMachineKeyStore });
+                    key.ImportParameters(((RSA)certificate.PrivateKey).ExportParameters(true));
+                    key.PersistKeyInCsp = true;
+                }
                 if (isConfigurePort == true)
                     this.ConfigurePortWithSslCertificate(certificate.Thumbprint);
                 
@@ -330,7 +341,7 @@ namespace ZendaVo.OmniPass.OmniWebService
             X509Certificate2Collection rootCertificates = rootStore.Certificates.Find(
                                               X509FindType.FindByIssuerDistinguishedName,
                                               "CN=OmniPassProxyRoot, O=OmniPassProxyRoot, OU=Created by http://www.zendavo.com",
-                                              true);
+                                              false);   // the root just added; Mono's Verify() fails every self-signed root
             OmniWebServiceHelper.AddAccessToCertificate(rootCertificates[0], new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.AuthenticatedUserSid,
                                                           null));
             //Close the store
