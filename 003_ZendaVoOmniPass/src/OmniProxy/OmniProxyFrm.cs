@@ -1,5 +1,7 @@
 using System;
+using System.Configuration;
 using System.Diagnostics;
+using System.IO;
 using System.Windows.Forms;
 using Microsoft.Win32;
 
@@ -102,8 +104,9 @@ namespace ZendaVo.OmniPass.OmniProxy
                 try
                 {
                     _clientProcess = new Process();
-                    _clientProcess.StartInfo.FileName = "D:\\proj\\Win8Proxy\\OmniWebServiceConsole\\bin\\debug\\omniwebserviceconsole.exe";
-                    _clientProcess.StartInfo.WorkingDirectory = "D:\\proj\\Win8Proxy\\OmniWebServiceConsole\\bin\\debug\\";
+                    string console = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ConfigurationManager.AppSettings["OmniWebServiceConsole"]);
+                    _clientProcess.StartInfo.FileName = console;
+                    _clientProcess.StartInfo.WorkingDirectory = Path.GetDirectoryName(console);
                     _clientProcess.StartInfo.UseShellExecute = false;
                     _clientProcess.StartInfo.RedirectStandardInput = true;
                     _clientProcess.StartInfo.RedirectStandardOutput = true;
