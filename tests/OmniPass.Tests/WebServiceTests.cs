@@ -125,7 +125,8 @@ namespace OmniPass.Tests
 
         static string Get(string route)
         {
-            WebRequest request = WebRequest.Create("https://localhost:7779/OmniWebServiceAPI/" + route);
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create("https://localhost:7779/OmniWebServiceAPI/" + route);
+            request.KeepAlive = false;  // an open connection holds up the host's Close
             using (StreamReader reader = new StreamReader(request.GetResponse().GetResponseStream()))
             {
                 return reader.ReadToEnd();
