@@ -150,6 +150,7 @@ namespace ZendaVo.OmniPass.OmniWebService
                 Uri pipeAddress = new Uri("net.pipe://" + "localhost" +  "/OmniWebServiceAPI");   
 
                 _omniWebServiceAPIHost = new System.ServiceModel.Web.WebServiceHost(typeof(OmniWebServiceAPI), new Uri[] { base_address });
+                // The HTTPS endpoint with its transport security: Mono's automatic one for the base address has none.
                 _omniWebServiceAPIHost.AddServiceEndpoint(typeof(IOmniWebServiceAPI), new System.ServiceModel.WebHttpBinding(System.ServiceModel.WebHttpSecurityMode.Transport), base_address);
                 // Mono's WebServiceHost puts its web behavior on every endpoint, and refuses a net.pipe one.
                 if (Type.GetType("Mono.Runtime") == null)
