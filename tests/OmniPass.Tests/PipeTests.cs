@@ -49,7 +49,7 @@ namespace OmniPass.Tests
             server.Dispose();
         }
 
-        static string Logon(OmniClient client)
+        string Logon()
         {
             return client.LogonAsyncUser("alice", 2).Split(',')[1];
         }
@@ -81,7 +81,7 @@ namespace OmniPass.Tests
         [Fact]
         public void VaultsNeedTheTokenAndTheScriptNeedsValidation()
         {
-            string token = Logon(client);
+            string token = Logon();
             Assert.Equal("alice@example.com+alice.work@example.com", client.IsPageRemembered(token, "www.example.com"));
             Assert.Equal("nothing", client.GetVaultScript(token, "www.example.com", "alice@example.com"));
         }
@@ -89,7 +89,7 @@ namespace OmniPass.Tests
         [Fact]
         public void PluginsAreListedSelectedAndKeepTheirParameter()
         {
-            string token = Logon(client);
+            string token = Logon();
             Assert.Equal("1a:Password:Enter your Windows password,2b:Fingerprint:Swipe a finger on the sensor", client.GetAvailablePlugins(token));
             Assert.True(client.SetSelectedPlugin(token, "2b"));
             client.SetPluginParam(token, "2b", "alice-left-index");
@@ -99,7 +99,7 @@ namespace OmniPass.Tests
         [Fact]
         public void ValidationReportsThroughGetStatusAndOpensTheVaultScript()
         {
-            string token = Logon(client);
+            string token = Logon();
             client.SetSelectedPlugin(token, "1a");
             client.SetPluginParam(token, "1a", "alice-pass");
             client.ValidateUserASync(token);
@@ -110,7 +110,7 @@ namespace OmniPass.Tests
         [Fact]
         public void FailedValidationKeepsTheVaultScriptClosed()
         {
-            string token = Logon(client);
+            string token = Logon();
             client.SetPluginParam(token, "1a", "wrong");
             client.ValidateUserASync(token);
             Assert.Equal("Authentication failed:34:1a", WaitStatus(() => client.GetStatus(token)));
@@ -120,7 +120,7 @@ namespace OmniPass.Tests
         [Fact]
         public void CancelIsReportedOnceAndEndsTheToken()
         {
-            string token = Logon(client);
+            string token = Logon();
             client.ValidateUserASync(token);
             client.CancelValidateAsync(token);
             Assert.Equal("Operation canceled:6:1a", client.GetStatus(token));
@@ -131,7 +131,7 @@ namespace OmniPass.Tests
         [Fact]
         public void BadTokenGetsNothing()
         {
-            Logon(client);
+            Logon();
             Assert.Equal("nothing", client.SetActiveToken("bad"));
             Assert.Equal("nothing", client.IsPageRemembered("bad", "www.example.com"));
             Assert.Equal("nothing", client.GetAvailablePlugins("bad"));
