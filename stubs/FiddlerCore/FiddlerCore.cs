@@ -194,7 +194,7 @@ namespace Fiddler
 
         internal string RequestHeader(string name)
         {
-            return requestHeaders.Where(h => string.Equals(h.Key, name, StringComparison.OrdinalIgnoreCase)).Select(h => h.Value).FirstOrDefault();
+            return ServerChatter.Find(requestHeaders, name);
         }
 
         // Answers the request here: an empty 200 response, and the server is not asked.
@@ -228,13 +228,19 @@ namespace Fiddler
         {
             get
             {
-                return Headers.Where(h => string.Equals(h.Key, sHeader, StringComparison.OrdinalIgnoreCase)).Select(h => h.Value).FirstOrDefault();
+                return Find(Headers, sHeader);
             }
             set
             {
                 Headers.RemoveAll(h => string.Equals(h.Key, sHeader, StringComparison.OrdinalIgnoreCase));
                 Headers.Add(new KeyValuePair<string, string>(sHeader, value));
             }
+        }
+
+        // A header's value, its name in any letter case; null where it is missing.
+        internal static string Find(List<KeyValuePair<string, string>> headers, string name)
+        {
+            return headers.Where(h => string.Equals(h.Key, name, StringComparison.OrdinalIgnoreCase)).Select(h => h.Value).FirstOrDefault();
         }
     }
 }

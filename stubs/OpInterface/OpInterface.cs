@@ -180,6 +180,7 @@ namespace ZendaVo.OmniPass
                 return OpErrorCode.OP_INVALID_TOKEN;
             }
             ValidateUserASyncCallBack callBack;
+            uint devID;
             lock (token)
             {
                 if (token.Pending == null)
@@ -189,14 +190,16 @@ namespace ZendaVo.OmniPass
                 token.Pending.Dispose();
                 token.Pending = null;
                 callBack = token.CallBack;
+                devID = DevID(SelectedOPUID(token));
             }
-            callBack(TokenID, DevID(token), AUTHSTAT_OPERATION_CANCELED, "Operation canceled", "");
+            callBack(TokenID, devID, AUTHSTAT_OPERATION_CANCELED, "Operation canceled", "");
             return OpErrorCode.OP_SUCCESS;
         }
 
         void Complete(string TokenID, Token token)
         {
             ValidateUserASyncCallBack callBack;
+            uint devID;
             bool matched;
             lock (token)
             {
@@ -208,17 +211,18 @@ namespace ZendaVo.OmniPass
                 token.Pending = null;
                 callBack = token.CallBack;
                 string opuid = SelectedOPUID(token);
+                devID = DevID(opuid);
                 string param;
                 XElement secret = token.User.Elements("Secret").FirstOrDefault(s => (string)s.Attribute("opuid") == opuid);
                 matched = secret != null && token.Params.TryGetValue(opuid, out param) && param == secret.Value;
             }
             if (matched)
             {
-                callBack(TokenID, DevID(token), AUTHSTAT_COMPLETE_SUCCESS, "Authentication succeeded", (string)token.User.Attribute("id"));
+                callBack(TokenID, devID, AUTHSTAT_COMPLETE_SUCCESS, "Authentication succeeded", (string)token.User.Attribute("id"));
             }
             else
             {
-                callBack(TokenID, DevID(token), AUTHSTAT_COMPLETE_FAILURE, "Authentication failed", "");
+                callBack(TokenID, devID, AUTHSTAT_COMPLETE_FAILURE, "Authentication failed", "");
             }
         }
 
@@ -227,9 +231,9 @@ namespace ZendaVo.OmniPass
             return token.SelectedOPUID ?? m_data.Elements("Plugin").First().Attribute("opuid").Value;
         }
 
-        uint DevID(Token token)
+        static uint DevID(string OPUID)
         {
-            return Convert.ToUInt32(SelectedOPUID(token), 16);
+            return Convert.ToUInt32(OPUID, 16);
         }
 
         Token Find(string TokenID)

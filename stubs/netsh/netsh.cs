@@ -17,7 +17,7 @@ static class Netsh
 {
     static int Main(string[] args)
     {
-        if (args.Length < 4 || args[0] != "http" || args[2] != "sslcert")
+        if (args.Length < 4 || args[0] != "http" || (args[1] != "add" && args[1] != "delete") || args[2] != "sslcert")
         {
             Console.WriteLine("usage: netsh http add|delete sslcert ipport=IP:PORT [certhash=HASH appid={GUID}]");
             return 1;
@@ -41,7 +41,7 @@ static class Netsh
         store.Open(OpenFlags.ReadOnly);
         X509Certificate2Collection found = store.Certificates.Find(X509FindType.FindByThumbprint, param["certhash"], false);
         store.Close();
-        if (args[1] != "add" || found.Count == 0)
+        if (found.Count == 0)
         {
             Console.WriteLine("SSL Certificate add failed: no certificate " + param["certhash"] + " in the LocalMachine My store");
             return 1;
