@@ -53,6 +53,10 @@ namespace OmniPipeInterface
                     return;
                 }
                 m_PipeSeverName = serverName;
+                if (m_pipe != null)
+                {
+                    m_pipe.Dispose();
+                }
                 m_pipe = new NamedPipeClientStream(".", serverName, PipeDirection.InOut,PipeOptions.WriteThrough | PipeOptions.Asynchronous);
                 m_pipe.Connect();
                 m_pipe.ReadMode = PIPEMODE;
@@ -97,11 +101,10 @@ namespace OmniPipeInterface
                 m_RequestCompleteEvent.Set();
                 m_RequestCompleteEvent.Reset();
 
-                // check if any outstanding communication going on or pending, if so close it.
+                // close the pipe, then end any outstanding communication that it cut short.
+                m_pipe.Close();
                 EndAsyncOperation();
 
-
-                m_pipe.Close();
                 m_pipe.Dispose();
                 m_pipe = null;
 
@@ -139,7 +142,7 @@ namespace OmniPipeInterface
         }
 
 
-        public void SendRequestToServer(string request)
+        public string SendRequestToServer(string request)
         {
             byte[] data;
             lock (this)
@@ -148,7 +151,7 @@ namespace OmniPipeInterface
 
                 if (!Connected())
                 {
-                    return;
+                    return m_result;
                 }
                 try
                 {
@@ -167,6 +170,7 @@ namespace OmniPipeInterface
                 {
                     m_RequestCompleteEvent.WaitOne();
                 }
+                return m_result;
             }
         }
 
@@ -222,78 +226,67 @@ namespace OmniPipeInterface
         public override string LogonAsyncUser(string UserName, uint Operation)
         {
             string command = "LogonAsyncUser;" + UserName + ";" + Operation.ToString();
-            SendRequestToServer(command);
-            return m_result;
+            return SendRequestToServer(command);
         }
 
         public override string SetActiveToken(string TokenID)
         {
             string command = "SetActiveToken;" + TokenID;
-            SendRequestToServer(command);
-            return m_result;
+            return SendRequestToServer(command);
         }
 
         public override string IsPageRemembered(string TokenID, string VaultID)
         {
             string command = "IsPageRemembered;" + TokenID + ";" + VaultID;
-            SendRequestToServer(command);
-            return m_result;
+            return SendRequestToServer(command);
         }
 
         public override string GetVaultScript(string TokenID, string VaultID, string FriendlyName)
         {
             string command = "GetVaultScript;" + TokenID + ";" + VaultID + ";" + FriendlyName;
-            SendRequestToServer(command);
-            return m_result;
+            return SendRequestToServer(command);
         }
 
         public override string GetAvailablePlugins(string TokenID)
         {
             string command = "GetAvailablePlugins;" + TokenID;
-            SendRequestToServer(command);
-            return m_result;
+            return SendRequestToServer(command);
         }
 
         public override bool ValidateUserASync(string TokenID)
         {
             string command = "ValidateUserASync;" + TokenID;
-            SendRequestToServer(command);
-            return true;
+            return SendRequestToServer(command) == "True";
         }
 
         public override bool SetSelectedPlugin(string TokenID, string OPUID)
         {
             string command = "SetSelectedPlugin;" + TokenID + ";" + OPUID;
-            SendRequestToServer(command);
-            return true;
+            return SendRequestToServer(command) == "True";
         }
 
         public override bool SetPluginParam(string TokenID, string OPUID, string Param)
         {
             string command = "SetPluginParam:" + TokenID + ":" + OPUID + ":" + Param;
-            SendRequestToServer(command);
-            return true;
+            return SendRequestToServer(command) == "True";
         }
 
         public override string GetPluginParam(string TokenID, string OPUID)
         {
             string command = "GetPluginParam;" + TokenID + ";" + OPUID;
-            SendRequestToServer(command);
-            return m_result;
+            return SendRequestToServer(command);
         }
 
         public override bool CancelValidateAsync(string TokenID)
         {
             string command = "CancelValidateAsync;" + TokenID;
-            SendRequestToServer(command);
-            return true;
+            return SendRequestToServer(command) == "True";
         }
 
         public override string GetStatus(string TokenID)
         {
             string command = "GetStatus;" + TokenID;
-            SendRequestToServer(command);
-            return m_result;
+            return SendRequestToServer(command);
         }
     }
 
@@ -442,8 +435,16 @@ namespace OmniPipeInterface
                 data = ASCIIEncoding.UTF8.GetBytes(ASCIIEncoding.UTF8.GetString(data, 0, bytesRead).ToCharArray());
                 string self = ASCIIEncoding.UTF8.GetString(data, 0, bytesRead);
 
-                // Process procedure
-                string retString = ProcessCommand(self);
+                // Process procedure; a command that fails is answered "nothing"
+                string retString = "";
+                try
+                {
+                    retString = ProcessCommand(self);
+                }
+                catch (Exception ex)
+                {
+                    Console.Write("OmniServer-ProcessCommand {0}", ex.Message);
+                }
                 if (retString == "")
                 {
                     retString = "nothing";
@@ -455,6 +456,10 @@ namespace OmniPipeInterface
             catch (Exception ex)
             {
                 Console.Write("OmniServer-GotRequest {0}", ex.Message);
+                // the client left: wait for the next one
+                m_pipe.Disconnect();
+                ar = m_pipe.BeginWaitForConnection(ClientConnected, null);
+                status = PipeStatus.WAITCONNECTION;
             }
         }
 
@@ -463,11 +468,11 @@ namespace OmniPipeInterface
             string[] delimitedstrs;
             if (commandstr.Contains("SetPluginParam"))
             {
-                delimitedstrs = commandstr.Split(':');
+                delimitedstrs = commandstr.Split(new char[] { ':' }, 4);
             }
             else
             {
-                delimitedstrs = commandstr.Split(';');
+                delimitedstrs = commandstr.Split(new char[] { ';' }, 4);
             }
 
             if (delimitedstrs.Length < 1)
@@ -547,6 +552,10 @@ namespace OmniPipeInterface
             catch (Exception ex)
             {
                 Console.Write("OmniServer-WriteDone {0}", ex.Message);
+                // the client left: wait for the next one
+                m_pipe.Disconnect();
+                ar = m_pipe.BeginWaitForConnection(ClientConnected, null);
+                status = PipeStatus.WAITCONNECTION;
             }
         }
 
@@ -643,7 +652,7 @@ namespace OmniPipeInterface
             string ret = "nothing";
             if (m_UserInfoMap.ContainsKey(TokenID))
             {
-                _opInterface.IsPageRemembered(m_UserID, VaultID, ref ret);
+                _opInterface.IsPageRemembered(m_UserInfoMap[TokenID].m_UserID, VaultID, ref ret);
             }
 
             return ret;
@@ -662,7 +671,7 @@ namespace OmniPipeInterface
 
                 if (userAsyncInfo.m_ValidationStatus)
                 {
-                    _opInterface.GetVaultScript(m_UserID, VaultID, FriendlyName, ref ret);
+                    _opInterface.GetVaultScript(userAsyncInfo.m_UserID, VaultID, FriendlyName, ref ret);
                 }
             }
             return ret;
@@ -731,18 +740,18 @@ namespace OmniPipeInterface
         {
             if (m_UserInfoMap.ContainsKey(TokenID))
             {
-                 _opInterface.SetSelectedPlugin(TokenID, OPUID);
+                 return _opInterface.SetSelectedPlugin(TokenID, OPUID) == ZendaVo.OmniPass.OpErrorCode.OP_SUCCESS;
             }
-            return true;
+            return false;
         }
 
         public override bool SetPluginParam(string TokenID, string OPUID, string Param)
         {
             if (m_UserInfoMap.ContainsKey(TokenID))
             {
-                _opInterface.SetPluginParam(TokenID, OPUID, Param);
+                return _opInterface.SetPluginParam(TokenID, OPUID, Param) == ZendaVo.OmniPass.OpErrorCode.OP_SUCCESS;
             }
-            return true;
+            return false;
         }
 
         public override string GetPluginParam(string TokenID, string OPUID)

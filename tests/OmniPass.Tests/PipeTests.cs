@@ -1,7 +1,9 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using OmniPipeInterface;
 using Xunit;
 
@@ -105,6 +107,8 @@ namespace OmniPass.Tests
             client.ValidateUserASync(token);
             Assert.Equal("Authentication succeeded:33:1a", WaitStatus(() => client.GetStatus(token)));
             Assert.Equal("document.getElementById('user').value='alice@example.com';", client.GetVaultScript(token, "www.example.com", "alice@example.com"));
+            client.LogonAsyncUser("bob", 2);    // alice's token still opens alice's vault, not bob's
+            Assert.Equal("document.getElementById('user').value='alice@example.com';", client.GetVaultScript(token, "www.example.com", "alice@example.com"));
         }
 
         [Fact]
@@ -137,6 +141,24 @@ namespace OmniPass.Tests
             Assert.Equal("nothing", client.GetAvailablePlugins("bad"));
             Assert.Equal("nothing", client.GetPluginParam("bad", "1a"));
             Assert.Equal("nothing", client.GetStatus("bad"));
+            Assert.False(client.ValidateUserASync("bad"));
+        }
+
+        [Fact]
+        public void ServerAnswersAFailingCommandAndTakesTheClientBackAfterAReconnect()
+        {
+            Assert.True(Task.Run(() => client.SendRequestToServer("LogonAsyncUser;alice")).Wait(5000));
+            client.ReConnetToServer();
+            Assert.True(Task.Run(() => Logon()).Wait(5000));
+        }
+
+        [Fact]
+        public void ConcurrentCallersEachGetTheirOwnAnswer()
+        {
+            string token = Logon();
+            Task<bool> plugins = Task.Run(() => Enumerable.Range(0, 300).All(i => client.GetAvailablePlugins(token).StartsWith("1a:")));
+            Assert.True(Enumerable.Range(0, 300).All(i => client.IsPageRemembered(token, "www.example.com").StartsWith("alice@")));
+            Assert.True(plugins.Result);
         }
     }
 }
