@@ -64,6 +64,7 @@ namespace OmniPass.Tests
             PluginInfo plugin = api.GetAvailablePlugins(token)[1];
             Assert.Equal(new[] { "2b", "Fingerprint", "Swipe a finger on the sensor" }, new[] { plugin.PluginOPUID, plugin.PluginName, plugin.PluginInitMsg });
             Assert.True(api.SetSelectedPlugin(token, "2b"));
+            Assert.False(api.SetSelectedPlugin(token, "zz"));
             Assert.True(api.SetPluginParam(token, "2b", "alice-left-index"));
             Assert.Equal("{\"PluginOPUID\":\"2b\",\"Param\":\"alice-left-index\"}", api.GetPluginParam(token, "2b"));
         }
@@ -115,6 +116,9 @@ namespace OmniPass.Tests
                 string token = Regex.Match(Get("LogonUser?uname=bob"), "TokenID.{5}([0-9a-f]{32})").Groups[1].Value;
                 Assert.Equal("[{\"FriendlyName\":\"bob\"}]", Get("IsPageRemembered?tokenid=" + token + "&vid=mail.example.org"));
                 Assert.Contains("\"PluginOPUID\":\"1a\"", Get("GetAvailablePlugins?tokenid=" + token));
+                // A second host on the same port fails to open, and says so.
+                Assert.ThrowsAny<Exception>(() => new OmniWebServiceHelper(false, new ResourceManager("ZendaVo.OmniPass.OmniWebService.Properties.Resources", asm), asm).Start());
+                Assert.Equal("[{\"FriendlyName\":\"bob\"}]", Get("IsPageRemembered?tokenid=" + token + "&vid=mail.example.org"));
             }
             finally
             {

@@ -131,7 +131,7 @@ namespace OmniPipeInterface
             }
         }
 
-        public void SendRequestToServer(string request)
+        public string SendRequestToServer(string request)
         {
             lock (this)
             {
@@ -139,7 +139,7 @@ namespace OmniPipeInterface
 
                 if (Connected() != true)
                 {
-                    return;
+                    return m_result;
                 }
 
                 try
@@ -158,6 +158,7 @@ namespace OmniPipeInterface
                 {
                     m_RequestCompleteEvent.WaitOne();
                 }
+                return m_result;
             }
             
            
@@ -207,89 +208,67 @@ namespace OmniPipeInterface
         {	
 			string request = "LogonAsyncUser;" + UserName + ";" + Operation.ToString();
 
-			SendRequestToServer( request);
-			
-			return m_result;
+			return SendRequestToServer( request);
         }
 
 		public override string SetActiveToken( string TokenID)
 		{
 			string request = "SetActiveToken;" + TokenID;
-			SendRequestToServer( request);
-			
-			return m_result;
+			return SendRequestToServer( request);
 		}
 
 		public override string IsPageRemembered( string TokenID, string VaultID)
 		{
 			string request = "IsPageRemembered;" + TokenID + ";" + VaultID;
-			SendRequestToServer( request);
-			
-			return m_result;
+			return SendRequestToServer( request);
 		}
 
 		public override string GetVaultScript( string TokenID, string VaultID, string FriendlyName)
 		{
 			string request = "GetVaultScript;" + TokenID + ";" + VaultID + ";" + FriendlyName;
-			SendRequestToServer( request);
-			
-			return m_result;
+			return SendRequestToServer( request);
 		}
 
 		public override string GetAvailablePlugins( string TokenID)
 		{
 			string request = "GetAvailablePlugins;" + TokenID;
-			SendRequestToServer( request);
-			
-			return m_result;
+			return SendRequestToServer( request);
 		}
 
 		public override bool  ValidateUserASync( string TokenID)		 
 		{
 			string request = "ValidateUserASync;" + TokenID;
-			SendRequestToServer( request);
-			
-			return true;
+			return SendRequestToServer( request) == "True";
 		}
 
 		public override bool  SetSelectedPlugin( string TokenID,  string OPUID)		
 		{
 			string request = "SetSelectedPlugin;" + TokenID + ";" + OPUID;
-			SendRequestToServer( request);
-			
-			return true;
+			return SendRequestToServer( request) == "True";
 		}
 
 		public override bool  SetPluginParam( string TokenID, string OPUID,  string Param)	 
 		{
 			string request = "SetPluginParam:" + TokenID + ":" + OPUID + ":" + Param;
-			SendRequestToServer( request);
-			
-			return true;
+			return SendRequestToServer( request) == "True";
 		}
 		
 		public override string GetPluginParam( string TokenID,  string OPUID)
 		{
 			string request = "GetPluginParam;" + TokenID + ";" + OPUID;
-			SendRequestToServer( request);
-			
-			return m_result;
+			return SendRequestToServer( request);
 		}
 
 		public override bool  CancelValidateAsync( string TokenID)
 		{
 			string request = "CancelValidateAsync;" + TokenID;
-			SendRequestToServer( request);
-			
-			return true;
+			return SendRequestToServer( request) == "True";
 		}
 
 		public override string GetStatus( string TokenID)
 		{
 			string request = "GetStatus;" + TokenID;
-			SendRequestToServer( request);
-			
-			return m_result;
+			return SendRequestToServer( request);
 		}
     }
     enum PipeStatus

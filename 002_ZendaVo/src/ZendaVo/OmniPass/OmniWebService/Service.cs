@@ -1,5 +1,6 @@
 using System;
-using System.Collections.Generic;	//Dictionary & List
+using System.Collections.Concurrent;	//ConcurrentDictionary
+using System.Collections.Generic;	//List
 using System.Diagnostics;
 using System.IO;
 using System.Runtime.InteropServices;
@@ -154,7 +155,7 @@ namespace ZendaVo.OmniPass.OmniWebService
                 _omniWebServiceAPIHost.AddServiceEndpoint(typeof(IOmniWebServiceAPI), new System.ServiceModel.WebHttpBinding(System.ServiceModel.WebHttpSecurityMode.Transport), base_address);
                 // Mono's WebServiceHost puts its web behavior on every endpoint, and refuses a net.pipe one.
                 if (Type.GetType("Mono.Runtime") == null)
-                _omniWebServiceAPIHost.AddServiceEndpoint(typeof(IOmniWebServiceAPI), new System.ServiceModel.NetNamedPipeBinding(System.ServiceModel.NetNamedPipeSecurityMode.None), pipeAddress);
+                _omniWebServiceAPIHost.AddServiceEndpoint(typeof(IOmniWebServiceAPI), new System.ServiceModel.NetNamedPipeBinding(System.ServiceModel.NetNamedPipeSecurityMode.Transport), pipeAddress);
                 _omniWebServiceAPIHost.Open();
 
                 if (_isConsoleApp)
@@ -176,6 +177,9 @@ namespace ZendaVo.OmniPass.OmniWebService
                 }
                 try { _omniWebServiceAPIHost.Abort(); }
                 catch { }
+                // a service that hosts nothing fails to start
+                if (!_isConsoleApp)
+                    throw;
             }
             finally
             {
@@ -293,7 +297,9 @@ namespace ZendaVo.OmniPass.OmniWebService
             };
             process.StartInfo = processStartInfo;
             process.Start();
+            process.StandardOutput.ReadToEnd();
             process.WaitForExit();
+            process.Dispose();
         }
 
         private static void AddAccessToCertificate(X509Certificate2 cert, System.Security.Principal.SecurityIdentifier securityIdentifier)
@@ -365,13 +371,13 @@ namespace ZendaVo.OmniPass.OmniWebService
         const int AUTHSTAT_OPERATION_CANCELED	= 6;
         const int AUTHSTAT_FAILURE				= 5;
 
-        private Dictionary<string, OmniPipeInterface.OmniClient> m_PiperServerMap;
-        private Dictionary<string, string> m_UserMap;  
+        private ConcurrentDictionary<string, OmniPipeInterface.OmniClient> m_PiperServerMap;
+        private ConcurrentDictionary<string, string> m_UserMap;  
 
         public OmniWebServiceAPI()
         {
-            m_PiperServerMap = new Dictionary<string, OmniPipeInterface.OmniClient>();
-            m_UserMap = new Dictionary<string, string>();  
+            m_PiperServerMap = new ConcurrentDictionary<string, OmniPipeInterface.OmniClient>();
+            m_UserMap = new ConcurrentDictionary<string, string>();  
         }
 
         public List<PluginInfo> GetAvailablePlugins(string TokenID)
@@ -490,10 +496,10 @@ namespace ZendaVo.OmniPass.OmniWebService
             OmniClient piper = GetPipeServer(TokenID);
             if (piper != null)
             {
-                piper.SetSelectedPlugin(TokenID, OPUID);
+                return piper.SetSelectedPlugin(TokenID, OPUID);
             }
 
-            return true;
+            return false;
         }
 
         public bool SetPluginParam(string TokenID, string OPUID, string Param)
@@ -501,10 +507,10 @@ namespace ZendaVo.OmniPass.OmniWebService
             OmniClient piper = GetPipeServer(TokenID);
             if (piper != null)
             {
-                piper.SetPluginParam(TokenID, OPUID, Param);
+                return piper.SetPluginParam(TokenID, OPUID, Param);
             }
 
-            return true;
+            return false;
         }
 
         public string GetPluginParam(string TokenID, string OPUID)
@@ -515,8 +521,8 @@ namespace ZendaVo.OmniPass.OmniWebService
             if (piper != null)
             {
                 strResult = piper.GetPluginParam(TokenID, OPUID);
-                jsonObj = "{\"PluginOPUID\":\"" + OPUID + "\",";
-                jsonObj += "\"Param\":\"" + strResult + "\"}";
+                jsonObj = "{\"PluginOPUID\":\"" + System.Web.HttpUtility.JavaScriptStringEncode(OPUID) + "\",";
+                jsonObj += "\"Param\":\"" + System.Web.HttpUtility.JavaScriptStringEncode(strResult) + "\"}";
             }
             return jsonObj;
         }
@@ -577,7 +583,7 @@ namespace ZendaVo.OmniPass.OmniWebService
                         piper.ConnetToServer(pipename);
 
                         m_UserMap[username] = userid;
-                        m_PiperServerMap.Add(userid, piper);
+                        m_PiperServerMap.TryAdd(userid, piper);
                     }
 
                 }
@@ -613,7 +619,7 @@ namespace ZendaVo.OmniPass.OmniWebService
                     }
                     else
                     {
-                        m_PiperServerMap.Remove(userid);
+                        m_PiperServerMap.TryRemove(userid, out OmniCl);
                     }
                 }
             }
