@@ -50,6 +50,7 @@ namespace OmniPass.Tests
             FiddlerHelper helper = new FiddlerHelper(line => { lock (log) log.Add(line); });
             helper.Start();
             Process console = ConsoleProcess();
+            int consoleId = console.Id;
             try
             {
                 string page = ThroughProxy("http://127.0.0.1:8766/page.html");
@@ -68,7 +69,7 @@ namespace OmniPass.Tests
                 helper.Stop();
                 site.Close();
             }
-            Assert.True(console.HasExited);
+            Assert.Throws<ArgumentException>(() => Process.GetProcessById(consoleId));     // exited, and Stop disposed it
             Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", FiddlerHelper.ProxyPort));
         }
 

@@ -113,6 +113,7 @@ namespace ZendaVo.OmniPass.OmniProxy
                     _clientProcess.StartInfo.RedirectStandardError = true;
                     _clientProcess.Start();
                     _clientProcess.BeginOutputReadLine();
+                    _clientProcess.BeginErrorReadLine();
                 }
                 catch (Exception)
                 {
@@ -131,6 +132,7 @@ namespace ZendaVo.OmniPass.OmniProxy
                 // child exits.
                 _clientProcess.StandardInput.Close();
                 _clientProcess.WaitForExit();
+                _clientProcess.Dispose();
                 _clientProcess = null;
             }
             return true;

@@ -6,6 +6,7 @@ namespace ZendaVo.OmniPass.OmniProxy
     {
         static OmniProxyFrm omniproxyfrm;
 
+        [STAThread]
         static void Main(string[] args)
         {
             omniproxyfrm = new OmniProxyFrm();
