@@ -107,7 +107,8 @@ namespace OmniPass.Tests
         {
             PipeServer server = new PipeServer("S-1-5-21-1002");
             Assembly asm = typeof(OmniWebServiceHelper).Assembly;
-            OmniWebServiceHelper helper = new OmniWebServiceHelper(false, new ResourceManager("ZendaVo.OmniPass.OmniWebService.Properties.Resources", asm), asm);
+            ResourceManager resources = new ResourceManager("ZendaVo.OmniPass.OmniWebService.Properties.Resources", asm);
+            OmniWebServiceHelper helper = new OmniWebServiceHelper(false, resources, asm);
             ServicePointManager.ServerCertificateValidationCallback = (sender, cert, chain, errors) => true;
             helper.Start();
             try
@@ -117,7 +118,7 @@ namespace OmniPass.Tests
                 Assert.Equal("[{\"FriendlyName\":\"bob\"}]", Get("IsPageRemembered?tokenid=" + token + "&vid=mail.example.org"));
                 Assert.Contains("\"PluginOPUID\":\"1a\"", Get("GetAvailablePlugins?tokenid=" + token));
                 // A second host on the same port fails to open, and says so.
-                Assert.ThrowsAny<Exception>(() => new OmniWebServiceHelper(false, new ResourceManager("ZendaVo.OmniPass.OmniWebService.Properties.Resources", asm), asm).Start());
+                Assert.ThrowsAny<Exception>(() => new OmniWebServiceHelper(false, resources, asm).Start());
                 Assert.Equal("[{\"FriendlyName\":\"bob\"}]", Get("IsPageRemembered?tokenid=" + token + "&vid=mail.example.org"));
             }
             finally
