@@ -11,7 +11,7 @@ namespace OmniPipeInterface
 {
     public abstract class OmniBase
     {
-        public const int BUFSIZE = 81920; // PRJ1 read buffer size
+        public const int BUFSIZE = 81920; // read buffer size
         // Message mode where the platform has it; Unix domain sockets (Mono) carry bytes only.
         public static readonly PipeTransmissionMode PIPEMODE = Environment.OSVersion.Platform == PlatformID.Unix ? PipeTransmissionMode.Byte : PipeTransmissionMode.Message;
 
@@ -156,7 +156,7 @@ namespace OmniPipeInterface
                 try
                 {
                     // write the request from client to server
-                    data = ASCIIEncoding.UTF8.GetBytes(request);
+                    data = Encoding.UTF8.GetBytes(request);
                     ar = m_pipe.BeginWrite(data, 0, data.Length, WriteDone, null);
                     status = PipeStatus.WAITWRITE;
                 }
@@ -183,7 +183,7 @@ namespace OmniPipeInterface
                 m_pipe.EndWrite(result);
                 ar = null;
 
-                byte[] data = new byte[OmniServer.BUFSIZE];
+                byte[] data = new byte[BUFSIZE];
                 ar = m_pipe.BeginRead(data, 0, data.Length, GotResponse, data);
                 status = PipeStatus.WAITREAD;
             }
@@ -432,14 +432,13 @@ namespace OmniPipeInterface
 
                 byte[] data = (byte[])result.AsyncState;
 
-                data = ASCIIEncoding.UTF8.GetBytes(ASCIIEncoding.UTF8.GetString(data, 0, bytesRead).ToCharArray());
-                string self = ASCIIEncoding.UTF8.GetString(data, 0, bytesRead);
+                string request = Encoding.UTF8.GetString(data, 0, bytesRead);
 
                 // Process procedure; a command that fails is answered "nothing"
                 string retString = "";
                 try
                 {
-                    retString = ProcessCommand(self);
+                    retString = ProcessCommand(request);
                 }
                 catch (Exception ex)
                 {
@@ -449,7 +448,7 @@ namespace OmniPipeInterface
                 {
                     retString = "nothing";
                 }
-                byte[] ret = ASCIIEncoding.UTF8.GetBytes(retString.ToCharArray());
+                byte[] ret = Encoding.UTF8.GetBytes(retString);
                 m_pipe.BeginWrite(ret, 0, ret.Length, WriteDone, null);
                 status = PipeStatus.WAITWRITE;
             }
@@ -545,7 +544,7 @@ namespace OmniPipeInterface
                 ar = null;
                 if (PIPEMODE == PipeTransmissionMode.Message)
                     m_pipe.WaitForPipeDrain();//Added due to add pipe naming version
-                byte[] data = new byte[OmniServer.BUFSIZE];
+                byte[] data = new byte[BUFSIZE];
                 ar = m_pipe.BeginRead(data, 0, data.Length, GotRequest, data);
                 status = PipeStatus.WAITREAD;
             }
