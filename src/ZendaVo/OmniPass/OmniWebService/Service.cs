@@ -477,16 +477,10 @@ namespace ZendaVo.OmniPass.OmniWebService
 
         public bool ValidateUserASync(string TokenID)
         {
-            string strResult = "";
             OmniClient piper = GetPipeServer(TokenID);
             if(piper != null)
             {
-                strResult = piper.ValidateUserASync(TokenID).ToString();
-
-                if( strResult == "True")
-                    return true;
-                else
-                    return false;
+                return piper.ValidateUserASync(TokenID);
             }
             return false;
         }
@@ -595,16 +589,16 @@ namespace ZendaVo.OmniPass.OmniWebService
             return "";
         }
 
-        private OmniClient GetPipeServer(string any)
+        private OmniClient GetPipeServer(string userNameOrTokenID)
         {
             OmniClient OmniCl = null;
             try
             {
-                if (!m_UserMap.ContainsKey(any))
+                if (!m_UserMap.ContainsKey(userNameOrTokenID))
                 {
                     return OmniCl;
                 }
-                string userid = m_UserMap[any];
+                string userid = m_UserMap[userNameOrTokenID];
                 if (userid == null)
                 {
                     return null;
