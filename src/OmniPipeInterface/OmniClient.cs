@@ -36,20 +36,20 @@ namespace OmniPipeInterface
         private PipeStatus status;
         private AutoResetEvent m_RequestCompleteEvent;
         private string m_result;
-        private string m_PipeSeverName;
+        private string m_PipeServerName;
 
         public OmniClient()
         {
         }
 
-        public void ConnetToServer(string serverName)
+        public void ConnectToServer(string serverName)
         {
             try
             {
                 if (Connected() == true)
                     return;
 
-                m_PipeSeverName = serverName;
+                m_PipeServerName = serverName;
                            
                 m_pipe = new NamedPipeClientStream(".", serverName, PipeDirection.InOut,
                                             PipeOptions.WriteThrough | PipeOptions.Asynchronous);
@@ -63,22 +63,22 @@ namespace OmniPipeInterface
             }
             catch (Exception e)
             {
-                Console.Write("OmniClient-ConnetToServer {0}", e.Message);
+                Console.Write("OmniClient-ConnectToServer {0}", e.Message);
             }
         }
 
-        public void ReConnetToServer()
+        public void ReConnectToServer()
         {
             try
             {
 
                 CloseConnection();
 
-                ConnetToServer(m_PipeSeverName);
+                ConnectToServer(m_PipeServerName);
             }
             catch (Exception e)
             {
-                Console.Write("OmniClient-ConnetToServer {0}", e.Message);
+                Console.Write("OmniClient-ConnectToServer {0}", e.Message);
             }
         }
 

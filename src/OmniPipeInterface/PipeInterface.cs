@@ -38,13 +38,13 @@ namespace OmniPipeInterface
         string m_result = "";
 
         // PipeSever Name
-        string m_PipeSeverName = "";
+        string m_PipeServerName = "";
 
         public OmniClient()
         {
         }
 
-        public void ConnetToServer(string serverName)
+        public void ConnectToServer(string serverName)
         {
             try
             {
@@ -52,7 +52,7 @@ namespace OmniPipeInterface
                 {
                     return;
                 }
-                m_PipeSeverName = serverName;
+                m_PipeServerName = serverName;
                 if (m_pipe != null)
                 {
                     m_pipe.Dispose();
@@ -68,20 +68,20 @@ namespace OmniPipeInterface
             }
             catch (Exception ex)
             {
-                Console.Write("OmniClient-ConnetToServer {0}", ex.Message);
+                Console.Write("OmniClient-ConnectToServer {0}", ex.Message);
             }
         }
 
-        public void ReConnetToServer()
+        public void ReConnectToServer()
         {
             try
             {
                 CloseConnection();
-                ConnetToServer(m_PipeSeverName);
+                ConnectToServer(m_PipeServerName);
             }
             catch (Exception ex)
             {
-                Console.Write("OmniClient-ConnetToServer {0}", ex.Message);
+                Console.Write("OmniClient-ConnectToServer {0}", ex.Message);
             }
         }
 
@@ -294,18 +294,18 @@ namespace OmniPipeInterface
     {
         public string m_UserID {get; set;}
         public bool m_ValidationStatus { get; set;}
-        public Queue<PluginInfo> m_PluginInfoMap { get; set; }
+        public Queue<PluginInfo> m_PluginInfoQueue { get; set; }
         public UserAsyncInfo()
         {
-            m_PluginInfoMap = new Queue<PluginInfo>();
+            m_PluginInfoQueue = new Queue<PluginInfo>();
             m_ValidationStatus = false;
         }
 
         ~UserAsyncInfo()
         {
-            if (m_PluginInfoMap != null)
+            if (m_PluginInfoQueue != null)
             {
-                m_PluginInfoMap.Clear();
+                m_PluginInfoQueue.Clear();
             }
         }
         public class PluginInfo
@@ -728,7 +728,7 @@ namespace OmniPipeInterface
                         userAsyncInfo.m_ValidationStatus = true;
                     }
 
-                    userAsyncInfo.m_PluginInfoMap.Enqueue(pluginInfo);
+                    userAsyncInfo.m_PluginInfoQueue.Enqueue(pluginInfo);
                 }
             }
 
@@ -791,9 +791,9 @@ namespace OmniPipeInterface
                 UserAsyncInfo userAsyncInfo = m_UserInfoMap[TokenID];
                 if (userAsyncInfo != null)
                 {
-                    if (userAsyncInfo.m_PluginInfoMap.Count > 0)
+                    if (userAsyncInfo.m_PluginInfoQueue.Count > 0)
                     {
-                        UserAsyncInfo.PluginInfo pluginInfo = userAsyncInfo.m_PluginInfoMap.Dequeue();
+                        UserAsyncInfo.PluginInfo pluginInfo = userAsyncInfo.m_PluginInfoQueue.Dequeue();
                         ret = pluginInfo.m_PluginMessage + ":" + pluginInfo.m_PluginErrorCode + ":" + pluginInfo.m_PluginOPUID;
                         if (pluginInfo.m_PluginErrorCode == AUTHSTAT_OPERATION_CANCELED)
                         {

@@ -42,7 +42,7 @@ namespace OmniPass.Tests
         {
             string pipe = Guid.NewGuid().ToString("N");
             server = new PipeServer(pipe);
-            client.ConnetToServer("OMINPASS_LOCALHOST_" + pipe.ToUpper());
+            client.ConnectToServer("OMINPASS_LOCALHOST_" + pipe.ToUpper());
             Assert.True(client.Connected());
         }
 
@@ -148,7 +148,7 @@ namespace OmniPass.Tests
         public void ServerAnswersAFailingCommandAndTakesTheClientBackAfterAReconnect()
         {
             Assert.True(Task.Run(() => client.SendRequestToServer("LogonAsyncUser;alice")).Wait(5000));
-            client.ReConnetToServer();
+            client.ReConnectToServer();
             Assert.True(Task.Run(() => Logon()).Wait(5000));
         }
 

@@ -564,7 +564,7 @@ namespace ZendaVo.OmniPass.OmniWebService
                     if (om_Old != null)
                     {
 
-                        om_Old.ReConnetToServer();
+                        om_Old.ReConnectToServer();
                     }
                 }
 
@@ -574,7 +574,7 @@ namespace ZendaVo.OmniPass.OmniWebService
                     if (piper != null)
                     {
                         string pipename = "OMINPASS_LOCALHOST_" + userid.ToUpper();
-                        piper.ConnetToServer(pipename);
+                        piper.ConnectToServer(pipename);
 
                         m_UserMap[username] = userid;
                         m_PiperServerMap.TryAdd(userid, piper);
